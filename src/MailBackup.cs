@@ -94,7 +94,7 @@ namespace PSAMailbackup
 					// Exited is raised only when EnableRaisingEvents is true, so this must be set
 					// for the handler below to fire.
 					parentProcess.EnableRaisingEvents = true;
-					parentProcess.Exited += new EventHandler(parentProcess_Exited);
+					parentProcess.Exited += parentProcess_Exited;
 				}
 
 				string xmlData = null;
